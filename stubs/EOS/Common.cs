@@ -1,5 +1,4 @@
-// Stand-in for the EOS SDK and Epic's services: in memory, shared by every PlatformInterface in the process,
-// with callbacks delivered in order by their platform's Tick().
+// Stand-in for the EOS SDK and Epic's services: in memory, shared by every PlatformInterface in the process.
 using System.Security.Cryptography;
 using System.Text;
 

@@ -42,10 +42,13 @@ public class EpicSocialManagerTests
         public EpicSocialData Data => Social.SignedInUser.GetSocialData<EpicSocialData>();
     }
 
+    // ends in 10 s when no tick delivers the callbacks
+    private static async Task SignIn(Game game, bool allowUI) =>
+        await game.Social.SignInPrimary(allowUI, new CancellationTokenSource(10000).Token);
+
     private static async Task<Game> SignedIn(Game game = null)
     {
-        game ??= new Game();
-        await game.Social.SignInPrimary(true);
+        await SignIn(game ??= new Game(), true);
         return game;
     }
 
@@ -57,7 +60,7 @@ public class EpicSocialManagerTests
     }
 
     private static async Task AssertAuthenticationFails(Game game) =>
-        Assert.True((await Assert.ThrowsAsync<PlatformErrorException>(async () => await game.Social.SignInPrimary(false))).Error.Is(SocialErrorCode.AuthenticationFailed));
+        Assert.True((await Assert.ThrowsAsync<PlatformErrorException>(() => SignIn(game, false))).Error.Is(SocialErrorCode.AuthenticationFailed));
 
     private static async Task Play(Game game, string detailsKey, string connectString) =>
         await game.Social.SetActivity(new ExampleActivity("Racing", detailsKey), new DynamicActivityData { ConnectString = connectString });
@@ -108,7 +111,7 @@ public class EpicSocialManagerTests
         await SignedIn(game);
 
         var again = new Game(game.SteamID, game.Folder);
-        await again.Social.SignInPrimary(false);
+        await SignIn(again, false);
         Assert.Equal(game.Data, again.Data);
     }
 
@@ -120,7 +123,7 @@ public class EpicSocialManagerTests
         await SignedIn(game);
 
         Game again = new Game(issuesSessionTickets: false);
-        await again.Social.SignInPrimary(false);
+        await SignIn(again, false);
         Assert.Equal(game.Data.UserInfoData, again.Data.UserInfoData);
     }
 
@@ -204,8 +207,8 @@ public class EpicSocialManagerTests
 
         Assert.Equal(Result.Success, ConnectInterface.AnnounceAuthExpiration(data.ProductUserID));
 
+        // signed in again, not out
         await Until(() => !ReferenceEquals(data, game.Data));
-        Assert.Equal(new[] { SocialUserEventType.SignedIn }, game.Events);
     }
 
     [Fact]

@@ -107,7 +107,6 @@ public static class EpicPlatformInterface
         ThrowIfNotSuccess(platformInterface.GetCustomInvitesInterface().SetCustomInvite(ref options));
     }
 
-    // the social overlay is where the person picks whom to invite
     public static async UniTask InviteFriendsWithOverlay(PlatformInterface platformInterface, EpicAccountId accountID, ProductUserId productUserID, string connectString, CancellationToken cancellationToken)
     {
         SetCustomInvite(platformInterface, productUserID, connectString);
