@@ -32,7 +32,7 @@ public class EpicSocialManagerTests
             SteamID = steamID == 0 ? Interlocked.Increment(ref _lastSteamID) : steamID;
             Folder = folder ?? Directory.CreateTempSubdirectory().FullName;
             Platform = new SteamPlatformManager(SteamID, issuesSessionTickets);
-            var localization = new DictionaryLocalizationManager(new() { ["menu"] = "In the menu" });
+            var localization = new DictionaryLocalizationManager(new() { ["menu"] = "In the menu", ["lap"] = "Lap 2" });
             Social = new EpicSocialManager(Platform, localization, new ExampleEpicPlatformSettings(), new FolderFileSystemManager(Folder));
             Social.OnUserEvent += (sender, eventType) => Events.Add(eventType);
             Social.OnGameInviteAccepted += (sender, payload) => Invites.Add(payload);
@@ -151,7 +151,7 @@ public class EpicSocialManagerTests
     {
         Game game = await SignedIn(), friend = await SignedIn();
 
-        await Play(game, "Lap 2", "race=6");
+        await Play(game, "lap", "race=6");
         Assert.Equal("Racing - Lap 2", Presence(game));
         Assert.Equal("race=6", await AcceptedInvite(game, friend));
 

@@ -363,9 +363,9 @@ namespace Calviren.Platform.EOS.Social
         {
             EpicSocialData socialData = GetSocialDataOrThrow();
 
-            ActivityString title = dynamicData.OverrideTitle ?? new ActivityString(ActivityStringType.NonLocalizedText, activity.TitleKey);
+            ActivityString title = dynamicData.OverrideTitle ?? new ActivityString(ActivityStringType.LocalizedText, activity.TitleKey);
             ActivityString? details = dynamicData.OverrideDetails ??
-                                      (activity.DetailsKey != null ? new ActivityString(ActivityStringType.NonLocalizedText, activity.DetailsKey) : null);
+                                      (activity.DetailsKey != null ? new ActivityString(ActivityStringType.LocalizedText, activity.DetailsKey) : null);
 
             string detailsText = details?.Resolve(_localizationManager);
             string presence = title.Resolve(_localizationManager) + (detailsText == null ? "" : " - " + detailsText);
