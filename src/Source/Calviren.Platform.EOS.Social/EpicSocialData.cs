@@ -1,9 +1,7 @@
-using Calviren.Platform;
 using Epic.OnlineServices;
 using Epic.OnlineServices.UserInfo;
 
-namespace Calviren.Platform.EOS {
-    namespace Social {
-        public record EpicSocialData(ProductUserId ProductUserID, UserInfoData UserInfoData) : ISocialData;
-    }
+namespace Calviren.Platform.EOS.Social
+{
+    public record EpicSocialData(ProductUserId ProductUserID, UserInfoData UserInfoData) : ISocialData;
 }
