@@ -299,7 +299,7 @@ namespace Calviren.Platform.EOS.Social
                 catch (EpicNativeException e)
                 {
                     EpicLogger.LogInfo($"Failed login through PersistentAuth ({e.Result}), " +
-                                       $"trying AccountPortal...");
+                                       "trying AccountPortal...");
                 }
 
                 if (dataTuple == null)
@@ -466,7 +466,7 @@ namespace Calviren.Platform.EOS.Social
         private void ValidatePrimaryUserExistsOrThrow()
         {
             if (_platformManager.PrimaryUser == null)
-                throw new InvalidOperationException($"Primary user does not exist (did you forget to call RequestPrimaryUser?)");
+                throw new InvalidOperationException("Primary user does not exist (did you forget to call RequestPrimaryUser?)");
         }
 
         private EpicSocialData GetSocialDataOrThrow()
